@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Drawing;
 using System.Windows.Forms;
-using DShowNET.DsUtils;
+using static DShowNET.DsUtils;
 
 namespace SoftwareRecorder
 {

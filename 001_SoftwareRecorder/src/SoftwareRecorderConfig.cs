@@ -6,7 +6,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Serialization;
-using DShowNET.DsUtils;
+using static DShowNET.DsUtils;
 using DShowNET;
 using GBPVR.Public;
 using RecorderHelper;
