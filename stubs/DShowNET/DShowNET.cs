@@ -51,15 +51,11 @@ namespace DShowNET
 	public enum AMTunerModeType
 	{
 		Default	= 0,
-		TV		= 1,
-		FMRadio	= 2,
-		AMRadio	= 4,
-		Dss		= 8
+		TV		= 1
 	}
 
 	public enum AMTunerSubChannel
 	{
-		NoTune	= -2,
 		Default	= -1
 	}
 
@@ -395,10 +391,9 @@ namespace DShowNET
 	{
 		// Only Windows keeps a running object table: here no graph is registered and the cookie
 		// stays 0, which callers read as "not registered".
-		public static bool AddGraphToRot( object graph, out int cookie )
+		public static void AddGraphToRot( object graph, out int cookie )
 		{
 			cookie = 0;
-			return false;
 		}
 
 		public static void RemoveGraphFromRot( ref int cookie )
@@ -410,18 +405,13 @@ namespace DShowNET
 	public enum MixerLine_TargetType
 	{
 		Undefined,
-		Waveout,
-		Wavein,
-		MidiOut,
-		MidiIn,
-		Aux
+		Waveout
 	}
 
 	public enum MixerLineControl_ControlType
 	{
 		Custom,
-		Mute,
-		Volume
+		Mute
 	}
 
 	public class WmTarget
