@@ -862,6 +862,10 @@ namespace SoftwareRecorder
 			
 			Logger.Verbose("SoftwareRecorder["+this.GetHashCode()+"]: enter setTuning(channelTuning:={"+channelTuning.analogChannelNumber.ToString()+","+channelTuning.digitalTuningRequest+"})" );
 			
+			// Stored before the None return and any tuner call, so a stuck-recording restart
+			// always has a tuning to start from.
+			currentTuning = channelTuning;
+			
 			// With no tuner configured, no tuner interface was found in CreateCaptureDevices, so
 			// the tuner must not be touched here.
 			if( config.tuningType == TunerInputType.None )
@@ -879,9 +883,6 @@ namespace SoftwareRecorder
 				channelTuning.analogChannelNumber = config.fixedChannel;
 				Logger.Verbose("SoftwareRecorder["+this.GetHashCode()+"]: setTuning-fixedChannel overides to "+channelTuning.analogChannelNumber.ToString());
 			}
-			// Stored before any tuner call so a stuck-recording restart can retune to the same
-			// channel.
-			currentTuning = channelTuning;
 			
 			mode = AMTunerModeType.TV;
 			// Tuner HRESULTs here are only logged, never thrown; a failed mode, country, input or
