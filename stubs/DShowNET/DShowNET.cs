@@ -426,7 +426,6 @@ namespace DShowNET
 	public class WmMixer
 	{
 		public string Name;
-		internal ArrayList lines = new ArrayList();
 
 		// The wave mixers are Windows' own (winmm); none exist here, so none are found.
 		public static ArrayList GetMixers()
@@ -436,7 +435,7 @@ namespace DShowNET
 
 		public ArrayList GetLines()
 		{
-			return lines;
+			return new ArrayList();
 		}
 	}
 
@@ -444,11 +443,10 @@ namespace DShowNET
 	{
 		public string Name;
 		public WmTarget Target = new WmTarget();
-		internal ArrayList sources = new ArrayList();
 
 		public ArrayList GetSources()
 		{
-			return sources;
+			return new ArrayList();
 		}
 	}
 
@@ -456,11 +454,10 @@ namespace DShowNET
 	{
 		public string Name;
 		public WmTarget Target = new WmTarget();
-		internal ArrayList lineControls = new ArrayList();
 
 		public ArrayList GetLineControls()
 		{
-			return lineControls;
+			return new ArrayList();
 		}
 	}
 
