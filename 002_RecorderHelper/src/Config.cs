@@ -94,40 +94,54 @@ namespace RecorderHelper
 
       // A named mutex is shared by every process that opens the same name, and it serialises the
       // read-modify-write of the file across processes. The wait is 5000 ms before giving up.
-      Mutex mutex = new Mutex(false, "RecorderHelper");
-      if (!mutex.WaitOne(5000, false))
-        throw new ApplicationException("Could not acquire RecorderHelper mutex");
+      using (Mutex mutex = new Mutex(false, "RecorderHelper"))
+      {
+        if (!mutex.WaitOne(5000, false))
+          throw new ApplicationException("Could not acquire RecorderHelper mutex");
 
-      // Reloads under the mutex so entries written by another process since the last read are kept
-      // in the rewrite.
-      LoadFromFile(true);
+        try
+        {
+          // Reloads under the mutex so entries written by another process since the last read are
+          // kept in the rewrite.
+          LoadFromFile(true);
 
-      XmlNode captureSourceNode = ConvertObjectToNode(config);
-      // Replaces any earlier node for this OID. A later LoadFromFile finds it only if the element
-      // is named captureSource and carries an oid attribute.
-      captureSourceNodes[captureSourceOID] = captureSourceNode;
+          XmlNode captureSourceNode = ConvertObjectToNode(config);
+          // Replaces any earlier node for this OID. A later LoadFromFile finds it only if the
+          // element is named captureSource and carries an oid attribute.
+          captureSourceNodes[captureSourceOID] = captureSourceNode;
 
-      SaveToFile();
-
-      mutex.ReleaseMutex();
+          SaveToFile();
+        }
+        finally
+        {
+          mutex.ReleaseMutex();
+        }
+      }
     }
 
     public void Delete(int captureSourceOID)
     {
       Logger.Verbose("RecorderHelperConfig: Delete(" + captureSourceOID.ToString() + ")");
 
-      Mutex mutex = new Mutex(false, "RecorderHelper");
-      if (!mutex.WaitOne(5000, false))
-        throw new ApplicationException("Could not acquire RecorderHelper mutex");
+      using (Mutex mutex = new Mutex(false, "RecorderHelper"))
+      {
+        if (!mutex.WaitOne(5000, false))
+          throw new ApplicationException("Could not acquire RecorderHelper mutex");
 
-      // Reloads under the mutex for the same reason as Save.
-      LoadFromFile(true);
+        try
+        {
+          // Reloads under the mutex for the same reason as Save.
+          LoadFromFile(true);
 
-      captureSourceNodes.Remove(captureSourceOID);
+          captureSourceNodes.Remove(captureSourceOID);
 
-      SaveToFile();
-
-      mutex.ReleaseMutex();
+          SaveToFile();
+        }
+        finally
+        {
+          mutex.ReleaseMutex();
+        }
+      }
     }
 
     /// <summary>
@@ -293,7 +307,7 @@ namespace RecorderHelper
 
       XmlNode node;
       // An XmlType with no TypeName falls back to the type name.
-      if (typeAttributes.Length > 0 && typeAttributes[0].TypeName != null)
+      if (typeAttributes.Length > 0 && typeAttributes[0].TypeName.Length > 0)
         node = doc.CreateElement(typeAttributes[0].TypeName);
       else
         node = doc.CreateElement(type.Name);
