@@ -499,14 +499,19 @@ namespace RecorderTest
 					if (type != typeof (IRecordingSourceConfiguration) &&
 						typeof (IRecordingSourceConfiguration).IsAssignableFrom(type)) 
 					{
-						Recorder recorder = new Recorder ();
+						try
+						{
+							Recorder recorder = new Recorder ();
 
-						// A throwaway instance is created only to read the display name;
-						// CreateButton creates a fresh one from the stored type.
-						IRecordingSourceConfiguration rsconfig = Activator.CreateInstance (type) as IRecordingSourceConfiguration;
-						recorder.name = rsconfig.getName ();
-						recorder.type = type;
-						recorders.Add (recorder);
+							// A throwaway instance is created only to read the display name;
+							// CreateButton creates a fresh one from the stored type. A type that
+							// can't be created is skipped, and the later ones are still listed.
+							IRecordingSourceConfiguration rsconfig = Activator.CreateInstance (type) as IRecordingSourceConfiguration;
+							recorder.name = rsconfig.getName ();
+							recorder.type = type;
+							recorders.Add (recorder);
+						}
+						catch {}
 					}
 				}
 			}
@@ -647,6 +652,8 @@ namespace RecorderTest
 						MessageBox.Show (ex.ToString ());
 					}
 				}
+				if (ConfigForm != null)
+					ConfigForm.Dispose ();
 			}
 			else
 			{
@@ -715,6 +722,10 @@ namespace RecorderTest
 				DShowNET.IPin pin = null;
 				hr = DShowNET.DsUtils.FindPin (filter, DShowNET.PinDirection.Output, previewGraph.sourcePreviewVideoPinName, out pin);
 				if (hr < 0) Marshal.ThrowExceptionForHR (hr);
+
+				// The graph keeps its own reference to the filter; only the pin is used from here.
+				hr = Marshal.ReleaseComObject (filter);
+				if (hr < 0) Marshal.ThrowExceptionForHR (hr);
 				
 				hr = graphBuilder.Render (pin);
 				if (hr < 0) Marshal.ThrowExceptionForHR (hr);
@@ -727,6 +738,9 @@ namespace RecorderTest
 					if (hr < 0) Marshal.ThrowExceptionForHR (hr);
 
 					hr = DShowNET.DsUtils.FindPin (audioFilter, DShowNET.PinDirection.Output, previewGraph.sourceAudioPinName, out audioPin);
+					if (hr < 0) Marshal.ThrowExceptionForHR (hr);
+
+					hr = Marshal.ReleaseComObject (audioFilter);
 					if (hr < 0) Marshal.ThrowExceptionForHR (hr);
 				
 					hr = graphBuilder.Render (audioPin);
