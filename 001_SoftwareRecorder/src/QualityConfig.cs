@@ -271,8 +271,8 @@ namespace SoftwareRecorder
 		{
 			// System flat style is only applied when a manifest sits beside the executable and the
 			// OS version is above 5.0.
-			if ( System.Environment.OSVersion.Version.Major>4 &&
-				System.Environment.OSVersion.Version.Minor>0 &&
+			if ( ( System.Environment.OSVersion.Version.Major>5 ||
+				( System.Environment.OSVersion.Version.Major==5 && System.Environment.OSVersion.Version.Minor>0 ) ) &&
 				System.IO.File.Exists( Application.ExecutablePath + ".manifest" ) )
 			{
 				for( int i=0; i<Controls.Count; i++ )

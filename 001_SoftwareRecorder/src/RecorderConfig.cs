@@ -205,6 +205,7 @@ namespace SoftwareRecorder
 					qualityProfiles[profileName]=quality;
 				}
 			}
+			qualityConfig.Dispose();
 		}
 
 		/// <summary>
@@ -214,11 +215,11 @@ namespace SoftwareRecorder
 		private void GetCaptureFormats( out ArrayList mediaTypes, out DsUtils.DsAMMediaType defaultMediaType )
 		{
 			IBaseFilter capVideoFilter=null;
+			IPin pin=null;
 			try
 			{
 				capVideoFilter=Marshal.BindToMoniker( Controls["uniqueVideoDeviceIdentifier"].Text ) as IBaseFilter;
 
-				IPin pin;
 				int hr=DsUtils.FindPin( capVideoFilter, PinDirection.Output, Controls["uniqueVideoDeviceCapture"].Text, out pin );
 				if( hr<0 )
 					Marshal.ThrowExceptionForHR( hr );
@@ -233,6 +234,8 @@ namespace SoftwareRecorder
 			}
 			finally
 			{
+				if( pin!=null )
+					Marshal.ReleaseComObject( pin );
 				if( capVideoFilter!=null )
 					Marshal.ReleaseComObject( capVideoFilter );
 			}

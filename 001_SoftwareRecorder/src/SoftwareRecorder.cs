@@ -239,6 +239,7 @@ namespace SoftwareRecorder
 					// format after
 					DsUtils.GetFormat( pConfig, out videoFormat);
 					Logger.Verbose("SoftwareRecorder["+this.GetHashCode()+"]: CreateCaptureDevices-format after: "+GuidHelper.GetGuidName(typeof(MediaSubType),videoFormat.MediaType.subType)+"@"+videoFormat.videoInfoHeader.BmiHeader.Width+"x"+videoFormat.videoInfoHeader.BmiHeader.Height);
+					Marshal.ReleaseComObject( mPin );
 				}
 				else
 				{
