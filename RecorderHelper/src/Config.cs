@@ -238,7 +238,7 @@ namespace RecorderHelper
             {
               Logger.Verbose("RecorderHelperConfig: LoadAttribute: " + fieldName + "=" + fieldAttribute.Value);
               // Attribute values are read as strings and converted below.
-              fieldValue = fieldAttribute.Value.ToString();
+              fieldValue = fieldAttribute.Value;
             }
             else
               Logger.Verbose("RecorderHelperConfig: LoadAttribute: Missing!: " + fieldName);
@@ -344,7 +344,7 @@ namespace RecorderHelper
               // XmlHashKey field.
               foreach (DictionaryEntry fieldItem in (fieldValue as IEnumerable))
               {
-                Logger.Verbose("RecorderHelperConfig: SaveDictionaryItem: " + ((Object)fieldItem).GetType().Name);
+                Logger.Verbose("RecorderHelperConfig: SaveDictionaryItem: " + fieldItem.GetType().Name);
                 child.AppendChild(ConvertObjectToNode(fieldItem.Value));
               }
             }

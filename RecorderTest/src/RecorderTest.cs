@@ -711,7 +711,7 @@ namespace RecorderTest
 			// A zero graphBuilder pointer means the source offers no preview graph; the rendering
 			// is skipped but the buttons still switch to the recording state, so Stop remains
 			// reachable.
-			if (previewGraph.graphBuilder != (IntPtr)0)
+			if (previewGraph.graphBuilder != IntPtr.Zero)
 			{
 				DShowNET.IGraphBuilder graphBuilder = (DShowNET.IGraphBuilder) Marshal.GetObjectForIUnknown (previewGraph.graphBuilder);
 				DShowNET.IBaseFilter filter = null;

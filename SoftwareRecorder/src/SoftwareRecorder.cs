@@ -359,7 +359,7 @@ namespace SoftwareRecorder
 						Logger.Verbose("SoftwareRecorder["+this.GetHashCode()+"]: CreateCaptureDevices-FindInterface(IAMCrossbar)");
 						Guid cat = LookOnly.Upstream;
 						Guid type = Guid.Empty;
-						Guid riid = typeof(IAMCrossbar).GUID;;
+						Guid riid = typeof(IAMCrossbar).GUID;
 						hr = capGraph.FindInterface( ref cat, ref type, currentFilter, ref riid, out obj);
 						if (hr < 0)
 						{
@@ -417,7 +417,7 @@ namespace SoftwareRecorder
 					Logger.Verbose("SoftwareRecorder["+this.GetHashCode()+"]: CreateCaptureDevices-FindInterface(IAMTVTuner)");
 					Guid cat = LookOnly.Upstream;
 					Guid type = Guid.Empty;
-					Guid riid = typeof(IAMTVTuner).GUID;;
+					Guid riid = typeof(IAMTVTuner).GUID;
 					hr = capGraph.FindInterface( ref cat, ref type, capVideoFilter, ref riid, out obj);
 					if (hr < 0)
 					{
@@ -637,7 +637,7 @@ namespace SoftwareRecorder
 
 				Logger.Verbose("SoftwareRecorder["+this.GetHashCode()+"]: SetupGraph-AddFilter(Sink)");
 				// A null name lets the graph choose the sink filter's name.
-				hr = graphBuilder.AddFilter( sink as IBaseFilter, (string)null);
+				hr = graphBuilder.AddFilter( sink as IBaseFilter, null);
 				if (hr < 0)
 				{
 					currentStatus = RecordingStatus.NoSignal;
@@ -1190,8 +1190,7 @@ namespace SoftwareRecorder
 		{
 			Logger.Verbose("SoftwareRecorder["+this.GetHashCode()+"]: enter getPreviewGraph(channelTuning:={"+channelTuning.analogChannelNumber.ToString()+","+channelTuning.digitalTuningRequest+"})");
 
-			// Quality 99 is passed for preview.
-			StartupVideo( channelTuning, true, 99);
+			StartupVideo( channelTuning, true, (int)ScheduledRecording_Quality.LiveTVPreview);
 			
 			Logger.Verbose("SoftwareRecorder["+this.GetHashCode()+"]: getPreviewGraph-GetComInterfaceForObject:IGraphBuilder");
 			// Takes a raw COM reference for the preview host; it is released in CloseInterfaces.
