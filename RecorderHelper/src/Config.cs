@@ -473,9 +473,9 @@ namespace RecorderHelper
         // Reads the install folder from HKLM once and caches the result. If the key or value is
         // absent, this throws.
         RegistryKey rk = Registry.LocalMachine.OpenSubKey("SOFTWARE\\devnz\\");
-        string ehome = (string)rk.GetValue("GBPVR InstallDir");
+        string installDir = (string)rk.GetValue("GBPVR InstallDir");
         rk.Close();
-        configFileName = Path.Combine(ehome, "config-recorders.xml");
+        configFileName = Path.Combine(installDir, "config-recorders.xml");
       }
       return configFileName;
     }

@@ -392,8 +392,8 @@ namespace RecorderTest
 			this.Controls.Add (this.QualityLabel);
 			this.Name = "RecorderTest";
 			this.Text = "Recorder Plugin Test";
-			this.Closing += new System.ComponentModel.CancelEventHandler (this.Form1_Closing);
-			this.Load += new System.EventHandler (this.Form1_Load);
+			this.Closing += new System.ComponentModel.CancelEventHandler (this.RecorderTest_Closing);
+			this.Load += new System.EventHandler (this.RecorderTest_Load);
 			this.ResumeLayout (false);
 		}
 		#endregion
@@ -407,7 +407,7 @@ namespace RecorderTest
 			Application.Run(new RecorderTest());
 		}
 
-		private void Form1_Load(object sender, System.EventArgs e)
+		private void RecorderTest_Load(object sender, System.EventArgs e)
 		{
 			AddConfigAssembly ("config.exe");
 
@@ -432,7 +432,7 @@ namespace RecorderTest
 			QualityComboBox.Text = "1:Medium";
 		}
 
-		private void Form1_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+		private void RecorderTest_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			// The timer is stopped first so a tick cannot query the source while it is being
 			// stopped.
@@ -572,27 +572,27 @@ namespace RecorderTest
 		private void ConfigButton_Click(object sender, System.EventArgs e)
 		{
 			string ConfigClassName = recordingSourceConfig.getConfigurationFormClassName ();
-			Type configuratonFormType = null;
+			Type configurationFormType = null;
 			if (ConfigClassName != null && ConfigClassName.Length > 0)
 			{
 				// first try the recording source config assembly
-				configuratonFormType = recordingSourceConfig.GetType ().Assembly.GetType (ConfigClassName);
+				configurationFormType = recordingSourceConfig.GetType ().Assembly.GetType (ConfigClassName);
 
-				// if not found, then try the rest of loaded config asssemblies
-				if (configuratonFormType == null)
+				// if not found, then try the rest of loaded config assemblies
+				if (configurationFormType == null)
 				{
 					foreach (Assembly assembly in configAssemblies)
 					{
-						configuratonFormType = assembly.GetType (ConfigClassName);
-						if (configuratonFormType != null) break;
+						configurationFormType = assembly.GetType (ConfigClassName);
+						if (configurationFormType != null) break;
 					}
 				}
 			}
 
-			if (configuratonFormType != null)
+			if (configurationFormType != null)
 			{
 				ConfigFormLabel.Text = recordingSourceConfig.getConfigurationFormClassName () + 
-									   " found in " + configuratonFormType.Assembly.Location;
+									   " found in " + configurationFormType.Assembly.Location;
 
 				Form ConfigForm = null;
 				object[] pParms = new Object[1];
@@ -602,7 +602,7 @@ namespace RecorderTest
 					// The first attempt passes only the capture source number; a form without such
 					// a constructor makes CreateInstance throw, which is swallowed so the
 					// reflective fallback below runs.
-					ConfigForm = Activator.CreateInstance (configuratonFormType, pParms) as Form;
+					ConfigForm = Activator.CreateInstance (configurationFormType, pParms) as Form;
 				}
 				catch {};
 				if (ConfigForm != null)
@@ -629,7 +629,7 @@ namespace RecorderTest
 						// is a helper type built from a four-slot argument array with the
 						// recording source config in slot 1. Any other shape throws and is shown
 						// in a message box.
-						ConstructorInfo configFormCtor = configuratonFormType.GetConstructors ()[0];
+						ConstructorInfo configFormCtor = configurationFormType.GetConstructors ()[0];
 						ParameterInfo [] configFormCtorParams = configFormCtor.GetParameters();
 						Type dbHelperType = configFormCtorParams [1].ParameterType;
 						pParms = new Object[4];
